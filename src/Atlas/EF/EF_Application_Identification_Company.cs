@@ -1,0 +1,39 @@
+namespace TorteVo.Atlas.EF
+{
+	/// <summary>
+	/// Company card identification record, laid out the same way as the control card record.
+	/// </summary>
+	public sealed class EF_Application_Identification_Company
+	{
+		public EF_Application_Identification_Company()
+		{
+		}
+
+		public EF_Application_Identification_Company(byte[] rawData, ASN_1_Converter converter)
+		{
+			this.Deserialize(rawData, converter);
+		}
+
+		[System.Xml.Serialization.XmlAttribute]
+		public byte TypeOfTachographCardId { get; set; }
+
+		[System.Xml.Serialization.XmlAttribute]
+		public string CardStructureVersion { get; set; }
+
+		[System.Xml.Serialization.XmlAttribute]
+		public int NoOfControlActivityRecords { get; set; }
+
+		public void Deserialize(byte[] rawData, ASN_1_Converter converter)
+		{
+			System.Diagnostics.Contracts.Contract.Assert(!object.ReferenceEquals(rawData, null));
+			System.Diagnostics.Contracts.Contract.Assert(!object.ReferenceEquals(converter, null));
+			System.Diagnostics.Contracts.Contract.Assert(rawData.Length == SmartCardFiles.EF_Application_Identification_Company.Size);
+
+			this.TypeOfTachographCardId = rawData[0];
+			this.CardStructureVersion = converter.GetString(rawData, 1, 2);
+			// Bytes 3-4 hold the record count, read with the same two-byte conversion as the
+			// control card.
+			this.NoOfControlActivityRecords = converter.GetShort(rawData, 3);
+		}
+	}
+}
