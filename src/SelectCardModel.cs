@@ -373,10 +373,10 @@ namespace TorteVo
 
 						// 3-b) Перезагрузка списка устройств. Востановление данных о старых считывателях.
 						var newReaderList = new ReaderList(this.readerStates);
-						// Readers that have disappeared are kept by name so they can still be
-						// shown and selected; a new reader with the same name replaces the old
-						// entry.
-						newReaderList.AddRange(oldReaders.Where(or => !newReaderList.Any(r => or.Name == r.Name)).ToList());
+						// Readers that have disappeared are kept by name, marked removed and
+						// indexed by their new place, so they can still be shown and selected; a
+						// new reader with the same name replaces the old entry.
+						oldReaders.Where(or => !newReaderList.Any(r => or.Name == r.Name)).ToList().ForEach(newReaderList.AddRemoved);
 						this.readers = newReaderList;
 						this.PickUpSelectedReader();
 

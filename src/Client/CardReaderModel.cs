@@ -177,7 +177,7 @@ namespace TorteVo.Client
                 // Only CardReaderException is caught here. Any other exception ends the task
                 // without calling writeCompletedHandler, though the continuation still marks the
                 // read as completed.
-                writeCompletedHandler(true, new[] { ex.Message, "Чтение карты отменено." });
+                writeCompletedHandler(false, new[] { ex.Message, "Чтение карты отменено." });
             }
         }
         
@@ -271,8 +271,8 @@ namespace TorteVo.Client
             if (!WriteCardFileAndSign(writer, SmartCardFiles.EF_CA_CertificateGOST))
                 return false;
 
-            // Read EF_Application_Identification_Company into DDDArchive & sign
-            if (!WriteCardFileAndSign(writer, SmartCardFiles.EF_Application_Identification_Company))
+            // Read EF_Identification_Company into DDDArchive & sign
+            if (!WriteCardFileAndSign(writer, SmartCardFiles.EF_Identification_Company))
                 return false;
 
             // Read EF_Company_Activity_Data into DDDArchive & sign

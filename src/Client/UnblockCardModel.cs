@@ -324,9 +324,9 @@ namespace TorteVo.Client
 
 						var newReaderList = new ReaderList(readerStates);
 						// Readers that were known before but are no longer reported stay in the
-						// list after the current ones, so the selection by name can still find
-						// them.
-						newReaderList.AddRange(initialReaderList.Where(or => !newReaderList.Any(r => (or.Name == r.Name))).ToList());
+						// list after the current ones, marked removed, so the selection by name can
+						// still find them.
+						initialReaderList.Where(or => !newReaderList.Any(r => (or.Name == r.Name))).ToList().ForEach(newReaderList.AddRemoved);
 						readers = newReaderList;
 
 						PickUpSelectedReader();

@@ -48,9 +48,9 @@ namespace TorteVo.PSSC
 		public bool Disconnect()
 		{
 			if (!this.Connected) return false;
-			// EJECT_CARD is passed as the disposition. The result is reported but state is cleared
+			// Eject is passed as the disposition. The result is reported but state is cleared
 			// regardless.
-			var ret = (SCardReturnCodes)WinSCardDllImport.SCardDisconnect(this.cardPtr, (uint)SCardDisposition.EJECT_CARD);
+			var ret = (SCardReturnCodes)WinSCardDllImport.SCardDisconnect(this.cardPtr, (uint)SCardDisconnectAction.Eject);
 			this.activeProtocol = 0;
 			this.Connected = false;
 			return ret == SCardReturnCodes.SCARD_S_SUCCESS;
