@@ -98,13 +98,12 @@ namespace TorteVo
             // 
             // lblStatus
             // 
-            this.lblStatus.AutoSize = true;
             this.tableLayoutPanelMain.SetColumnSpan(this.lblStatus, 3);
-            this.lblStatus.Location = new System.Drawing.Point(4, 70);
-            this.lblStatus.Margin = new System.Windows.Forms.Padding(4, 8, 4, 8);
-            this.lblStatus.MaximumSize = new System.Drawing.Size(448, 0);
+            this.lblStatus.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.lblStatus.Location = new System.Drawing.Point(4, 62);
+            this.lblStatus.Margin = new System.Windows.Forms.Padding(4);
             this.lblStatus.Name = "lblStatus";
-            this.lblStatus.Size = new System.Drawing.Size(0, 17);
+            this.lblStatus.Size = new System.Drawing.Size(448, 37);
             this.lblStatus.TabIndex = 4;
             // 
             // btnVerify
