@@ -312,7 +312,8 @@ DWORD SCardGetStatusChange(void *hContext, DWORD dwTimeout, SCARD_READERSTATE *r
     static char names[MAX_READERS][MAX_NAME];
     char card_path[MAX_PATH_LEN];
     struct stat card_stat;
-    struct timespec pause = { 0, 30 * 1000 * 1000 };
+    struct timespec pause = { 0, 0 };
+    unsigned seed = (unsigned)(uintptr_t)rgReaderStates ^ (unsigned)time(NULL);
     DWORD waited = 0;
     pthread_mutex_lock(&lock);
     context *ctx = find_context(hContext);
@@ -359,8 +360,10 @@ DWORD SCardGetStatusChange(void *hContext, DWORD dwTimeout, SCARD_READERSTATE *r
             return SCARD_E_CANCELLED;
         if (dwTimeout != INFINITE && waited >= dwTimeout)
             return SCARD_E_TIMEOUT;
+        /* 20 to 40 ms, so that calls on other threads do not look in step with this one. */
+        pause.tv_nsec = (20 + rand_r(&seed) % 21) * 1000 * 1000;
         nanosleep(&pause, NULL);
-        waited += 30;
+        waited += pause.tv_nsec / 1000000;
     }
 }
 

@@ -134,7 +134,7 @@ namespace TorteVo.Tests
                     // From a thread outside the pool, as the form's Cancel button does it; the
                     // read sees the cancellation between files.
                     new Thread(model.BeginCancelRead).Start();
-                    Thread.Sleep(500);
+                    Thread.Sleep(2000);
                 },
                 out succeeded,
                 out messages);

@@ -28,6 +28,15 @@ namespace TorteVo.Tests
         protected readonly SCardContext Context = new SCardContext();
         protected readonly TachoCardReader Reader;
 
+        /// <summary>
+        /// The models' reader watchers hold pool threads while they wait; enough threads keep the
+        /// other tasks from queueing behind them.
+        /// </summary>
+        static StubReaders()
+        {
+            ThreadPool.SetMinThreads(32, 32);
+        }
+
         protected StubReaders()
         {
             Directory.CreateDirectory(this.Folder);
