@@ -289,7 +289,7 @@ namespace TorteVo
 						lock (this.lockObject)
 						{
 							// The flag is checked again under the lock because the appearance
-							// watcher may clear it while holding the lock.
+							// watcher may clear it while this loop waits for the lock.
 							if (!runReaderStatusesWatching) return;
 
 							this.readers.UpdateReaders(readerStates);
@@ -349,19 +349,19 @@ namespace TorteVo
 						return;
 					}
 
+					// 2) Остановка ожидания изменений состояний ридеров.
+					this.runReaderStatusesWatching = false;
+					this.context.SCardCancel();
+					// This wait runs before lockObject is taken: the status loop may be waiting
+					// for the lock to finish its last round.
+					this.readerStatusesWatchTask.Wait();
+
 					lock (this.lockObject)
 					{
 						if (!this.runReaderAppearanceWatching)
 						{
 							return;
 						}
-
-						// 2) Остановка ожидания изменений состояний ридеров.
-						this.runReaderStatusesWatching = false;
-						this.context.SCardCancel();
-						// This wait runs under lockObject; the status loop leaves without taking
-						// the lock once its flag is false, so it cannot block here.
-						this.readerStatusesWatchTask.Wait();
 
 						// 3-a) Перезагрузка состояний ридеров.
 						//      Повторный вызов с таймаутом 0 возвращает актуальную информацию.
@@ -382,7 +382,9 @@ namespace TorteVo
 
 						this.OnChanged();
 
-						this.runReaderStatusesWatching = true;
+						// Restarted only while this watcher runs, so a Close or Stop during the
+						// rebuild is not undone.
+						this.runReaderStatusesWatching = this.runReaderAppearanceWatching;
 						// This task has no exception continuation, unlike the one started in
 						// StartReadersWatching.
 						this.readerStatusesWatchTask = Task.Factory.StartNew(this.ReaderStatusesWatch);
@@ -449,6 +451,7 @@ namespace TorteVo
 				// SelectedReaderIndex.
 				reader.Index = this.Count;
 				reader.Removed = true;
+				reader.CardPresent = false;
 				this.Add(reader);
 			}
 

@@ -305,19 +305,19 @@ namespace TorteVo.Client
 					if (!runReaderAppearanceWatching)
 						return;
 
+					// The status watcher uses readerStates, which is replaced below, so it is
+					// stopped and awaited before the array is rebuilt, and before the lock, which
+					// its last round may be waiting for.
+					runReaderStatusesWatching = false;
+
+					context.SCardCancel();
+
+					readerStatusesWatchTask.Wait();
+
 					lock (lockObject)
 					{
 						if (!runReaderAppearanceWatching)
 							return;
-
-						// The status watcher uses readerStates, which is replaced below, so it is
-						// stopped and awaited before the array is rebuilt; the lock is held so
-						// DoUnblock cannot start meanwhile.
-						runReaderStatusesWatching = false;
-
-						context.SCardCancel();
-
-						readerStatusesWatchTask.Wait();
 
 						readerStates = context.GetReaders().Select(r => new SCARD_READERSTATE { m_szReader = r, m_dwCurrentState = 0 }).ToArray();
 						context.SCardGetStatusChange(0, readerStates);
@@ -332,7 +332,9 @@ namespace TorteVo.Client
 						PickUpSelectedReader();
 						OnChanged();
 
-						runReaderStatusesWatching = true;
+						// Restarted only while this watcher runs, so a Close or Stop during the
+						// rebuild is not undone.
+						runReaderStatusesWatching = runReaderAppearanceWatching;
 						readerStatusesWatchTask = Task.Factory.StartNew(() => ReaderStatusesWatch());
 					}
 				}
@@ -392,6 +394,7 @@ namespace TorteVo.Client
 			{
 				reader.Index = Count;
 				reader.Removed = true;
+				reader.CardPresent = false;
 				Add(reader);
 			}
 

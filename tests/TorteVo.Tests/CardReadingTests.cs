@@ -113,6 +113,16 @@ namespace TorteVo.Tests
             model.SelectedReaderIndex = 1;
             Assert.Equal(1, model.SelectedReaderIndex);
             Assert.Equal("Устройство чтения не доступно.", model.Status);
+            Assert.False(model.ReadyToGetPin);
+        }
+
+        [Fact]
+        public void ClosingWhileTheReaderListIsRebuiltEndsTheWatching()
+        {
+            this.Insert("Reader 0", "driver.card");
+            var model = Watching(() => new SelectCardModel(this.Reader));
+
+            Assert.True(this.ClosesDuringARebuild(handler => model.Changed += handler, model.Close));
         }
 
         [Fact]

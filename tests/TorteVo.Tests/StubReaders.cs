@@ -80,6 +80,26 @@ namespace TorteVo.Tests
         }
 
         /// <summary>
+        /// Plugs in another reader and closes the model from another thread while its appearance
+        /// watcher rebuilds the reader list, held there by the Changed handler. True when Close
+        /// returns.
+        /// </summary>
+        protected bool ClosesDuringARebuild(Action<Action> subscribeToChanged, Action close)
+        {
+            var rebuilding = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            subscribeToChanged(() => { rebuilding.Set(); release.Wait(); });
+            Directory.CreateDirectory(Path.Combine(this.Folder, "Reader 1"));
+            Assert.True(rebuilding.Wait(10000));
+            var closing = new Thread(() => close());
+            closing.Start();
+            // Close has cleared the flags and waits for the appearance watcher.
+            Thread.Sleep(200);
+            release.Set();
+            return closing.Join(5000);
+        }
+
+        /// <summary>
         /// Verifies the PIN on the card that SelectCardModel picks, as SelectCardForm does. After a
         /// failure the model watches the readers again, until the context is released.
         /// </summary>

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using TorteVo.Client;
 using Xunit;
@@ -74,6 +76,28 @@ namespace TorteVo.Tests
             Assert.Equal("Введенные PIN коды не совпадают.", model.Status);
             Assert.False(model.ReadyToUnblock);
             model.Close();
+        }
+
+        [Fact]
+        public void AnUnpluggedReaderStaysListedAsUnavailable()
+        {
+            var model = Watching(() => new UnblockCardModel(this.Context));
+
+            Directory.Delete(Path.Combine(this.Folder, "Reader 0"), true);
+
+            Assert.True(SpinWait.SpinUntil(() => model.Status == "Устройство чтения не доступно.", 10000));
+            Assert.Equal(new[] { "Reader 0" }, model.Readers);
+            Assert.Equal(0, model.SelectedReaderIndex);
+            Assert.False(model.ReadyToGetPun);
+            model.Close();
+        }
+
+        [Fact]
+        public void ClosingWhileTheReaderListIsRebuiltEndsTheWatching()
+        {
+            var model = Watching(() => new UnblockCardModel(this.Context));
+
+            Assert.True(this.ClosesDuringARebuild(handler => model.Changed += handler, model.Close));
         }
     }
 }
