@@ -27,8 +27,9 @@ namespace TorteVo
 
         internal static DDDDescription Deserialize(string fileName)
         {
-            // FileMode.Open throws if the file does not exist instead of creating an empty one.
-            using (FileStream xmlFile = File.Open(fileName, FileMode.Open))
+            // OpenRead throws if the file does not exist instead of creating an empty one. It asks
+            // for reading only and lets others read, so a read-only or open file loads too.
+            using (FileStream xmlFile = File.OpenRead(fileName))
             {
                 XmlSerializer xmlSerializer = xmlFactory.CreateSerializer(typeof(DDDDescription));
                 return (DDDDescription)xmlSerializer.Deserialize(xmlFile);

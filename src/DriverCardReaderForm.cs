@@ -297,9 +297,12 @@ namespace TorteVo
             base.OnShown(e);
 
             SelectCardForm selectCardForm = new SelectCardForm(reader);
+            // A dialog is not disposed when it closes, so it is disposed here.
+            DialogResult selected = selectCardForm.ShowDialog(this);
+            selectCardForm.Dispose();
 
             // Cancelling card selection closes this form with Cancel, and no read is started.
-            if (selectCardForm.ShowDialog(this) == DialogResult.Cancel)
+            if (selected == DialogResult.Cancel)
             {
                 DialogResult = DialogResult.Cancel;
                 Close();
@@ -333,7 +336,7 @@ namespace TorteVo
         private void AppendMessageToProgress(string message)
         {
             var selStart = txtProgress.TextLength;
-            txtProgress.AppendText(String.Format("{0}\n", message));
+            txtProgress.AppendText(String.Format("{0}\r\n", message));
             // Putting the caret at the start of the new line makes ScrollToCaret bring that
             // message into view.
             txtProgress.Select(selStart, 0);

@@ -79,6 +79,18 @@ namespace TorteVo.Tests
         }
 
         [Fact]
+        public void ReadsADescriptionThatIsReadOnlyAndOpenElsewhere()
+        {
+            var path = Path.ChangeExtension(this.AddDownload("kept", new DateTime(2025, 6, 1)), "xml");
+            File.SetAttributes(path, FileAttributes.ReadOnly);
+
+            using (File.OpenRead(path))
+            {
+                Assert.Equal("kept", Assert.Single(this.ReadFiles(null).Files).Description.CardNumber);
+            }
+        }
+
+        [Fact]
         public void ListsADownloadWhoseDescriptionIsBrokenAndLogsTheError()
         {
             var path = this.AddDownload("broken", null);
