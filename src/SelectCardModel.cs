@@ -289,7 +289,7 @@ namespace TorteVo
 						lock (this.lockObject)
 						{
 							// The flag is checked again under the lock because the appearance
-							// watcher may clear it while this loop waits for the lock.
+							// watcher may clear it after the check above.
 							if (!runReaderStatusesWatching) return;
 
 							this.readers.UpdateReaders(readerStates);
