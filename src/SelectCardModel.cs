@@ -223,13 +223,16 @@ namespace TorteVo
 
 		private void StopReadersWatching()
 		{
-			this.runReaderStatusesWatching = false;
+			// The appearance watcher goes first, as in Close: a list rebuild restarts the status
+			// watcher only while its flag is set, and has replaced readerStatusesWatchTask once
+			// it ends.
 			this.runReaderAppearanceWatching = false;
+			this.runReaderStatusesWatching = false;
 			// SCardCancel makes the blocking SCardGetStatusChange calls return false so the loops
 			// can see the cleared flags; the flags must be cleared before it.
 			this.context.SCardCancel();
-			this.readerStatusesWatchTask.Wait();
 			this.readerAppearanceWatchTask.Wait();
+			this.readerStatusesWatchTask.Wait();
 		}
 
 		/// <summary>

@@ -198,13 +198,16 @@ namespace TorteVo.Client
 
 		private void StopReadersWatching()
 		{
-			runReaderStatusesWatching = false;
+			// The appearance watcher goes first, as in Close: a list rebuild restarts the status
+			// watcher only while its flag is set, and has replaced readerStatusesWatchTask once
+			// it ends.
 			runReaderAppearanceWatching = false;
+			runReaderStatusesWatching = false;
 
 			context.SCardCancel();
 
-			readerStatusesWatchTask.Wait();
 			readerAppearanceWatchTask.Wait();
+			readerStatusesWatchTask.Wait();
 		}
 
 		/// <summary>
