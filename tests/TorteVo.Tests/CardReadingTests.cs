@@ -138,12 +138,16 @@ namespace TorteVo.Tests
             this.Read(
                 model =>
                 {
-                    if (cancelled) return;
-                    cancelled = true;
-                    // From a thread outside the pool, as the form's Cancel button does it; the
-                    // read sees the cancellation between files.
-                    new Thread(model.BeginCancelRead).Start();
-                    Thread.Sleep(2000);
+                    if (!cancelled)
+                    {
+                        cancelled = true;
+                        // From a thread outside the pool, as the form's Cancel button does it.
+                        new Thread(model.BeginCancelRead).Start();
+                    }
+
+                    // The read sees the cancellation between files; each file gives the pool
+                    // time to run it.
+                    Thread.Sleep(1000);
                 },
                 out succeeded,
                 out messages);
