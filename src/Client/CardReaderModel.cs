@@ -276,7 +276,7 @@ namespace TorteVo.Client
                 return false;
 
             // Read EF_Company_Activity_Data into DDDArchive & sign
-            Int32 fileLength = 2 + appIdCompany.NoOfControlActivityRecords * 46;
+            Int32 fileLength = SmartCardFiles.EF_Company_Activity_Data_HeaderSize + appIdCompany.NoOfControlActivityRecords * SmartCardFiles.EF_Company_Activity_Data_RecordSize;
             // Adjusting fi.Size here assumes a per-call copy of the descriptor; if
             // SmartCardFileInfo is a reference type, this also changes the shared SmartCardFiles
             // entry.
@@ -332,7 +332,7 @@ namespace TorteVo.Client
                 return false;
 
             // Read EF_Controllor_Activity_Data into DDDArchive & sign
-            Int32 fileLength = 2 + appIdControl.NoOfControlActivityRecords * 46;
+            Int32 fileLength = SmartCardFiles.EF_Controllor_Activity_Data_HeaderSize + appIdControl.NoOfControlActivityRecords * SmartCardFiles.EF_Controllor_Activity_Data_RecordSize;
             SmartCardFileInfo fi = SmartCardFiles.EF_Controllor_Activity_Data;
             fi.Size = Convert.ToUInt16(fileLength);
             if (!WriteCardFileAndSign(writer, fi))
@@ -406,42 +406,42 @@ namespace TorteVo.Client
                 return false;
 
             // Read EF_Calibration into DDDArchive & sign
-            Int32 fileLength = 3 + appIdWorkshop.NoOfCalibrationRecords * 105;
+            Int32 fileLength = SmartCardFiles.EF_Calibration_HeaderSize + appIdWorkshop.NoOfCalibrationRecords * SmartCardFiles.EF_Calibration_RecordSize;
             SmartCardFileInfo fi = SmartCardFiles.EF_Calibration;
             fi.Size = Convert.ToUInt16(fileLength);
             if (!WriteCardFileAndSign(writer, fi))
                 return false;
 
             // Read EF_Events_Data into DDDArchive & sign
-            fileLength = 6 * appIdWorkshop.NoOfEventsPerType * 24;
+            fileLength = SmartCardFiles.EF_Events_Data_PackageSize * appIdWorkshop.NoOfEventsPerType * SmartCardFiles.EF_Events_Data_RecordSize;
             fi = SmartCardFiles.EF_Events_Data;
             fi.Size = Convert.ToUInt16(fileLength);
             if (!WriteCardFileAndSign(writer, fi))
                 return false;
 
             // Read EF_Faults_Data into DDDArchive & sign
-            fileLength = 2 * appIdWorkshop.NoOfFaultsPerType * 24;
+            fileLength = SmartCardFiles.EF_Faults_Data_PackageSize * appIdWorkshop.NoOfFaultsPerType * SmartCardFiles.EF_Faults_Data_RecordSize;
             fi = SmartCardFiles.EF_Faults_Data;
             fi.Size = Convert.ToUInt16(fileLength);
             if (!WriteCardFileAndSign(writer, fi))
                 return false;
 
             // Read EF_Driver_Acitivity_Data into DDDArchive & sign
-            fileLength = 4 + appIdWorkshop.ActivityStructureLength;
+            fileLength = SmartCardFiles.EF_Driver_Activity_Data_HeaderSize + appIdWorkshop.ActivityStructureLength;
             fi = SmartCardFiles.EF_Driver_Activity_Data;
             fi.Size = Convert.ToUInt16(fileLength);
             if (!WriteCardFileAndSign(writer, fi))
                 return false;
 
             // Read EF_Vehicles_Used into DDDArchive & sign
-            fileLength = 2 + appIdWorkshop.NoOfCardVehicleRecords * 31;
+            fileLength = SmartCardFiles.EF_Vehicles_Used_HeaderSize + appIdWorkshop.NoOfCardVehicleRecords * SmartCardFiles.EF_Vehicles_Used_RecordSize;
             fi = SmartCardFiles.EF_Vehicles_Used;
             fi.Size = Convert.ToUInt16(fileLength);
             if (!WriteCardFileAndSign(writer, fi))
                 return false;
 
             // Read EF_Places into DDDArchive & sign
-            fileLength = 1 + appIdWorkshop.NoOfCardPlaceRecords * 10;
+            fileLength = SmartCardFiles.EF_Places_HeaderSize + appIdWorkshop.NoOfCardPlaceRecords * SmartCardFiles.EF_Places_RecordSize;
             fi = SmartCardFiles.EF_Places;
             fi.Size = Convert.ToUInt16(fileLength);
             if (!WriteCardFileAndSign(writer, fi))
@@ -519,7 +519,7 @@ namespace TorteVo.Client
                 return false;
 
             // Calculate length of EF_Events_Data
-            Int32 fileLength = 6 * appIdDriver.NoOfEventsPerType * 24;
+            Int32 fileLength = SmartCardFiles.EF_Events_Data_PackageSize * appIdDriver.NoOfEventsPerType * SmartCardFiles.EF_Events_Data_RecordSize;
             SmartCardFileInfo fi = SmartCardFiles.EF_Events_Data;
             fi.Size = Convert.ToUInt16(fileLength);
 
@@ -528,7 +528,7 @@ namespace TorteVo.Client
                 return false;
 
             // Calculate length of EF_FaultsData
-            fileLength = 2 * appIdDriver.NoOfFaultsPerType * 24;
+            fileLength = SmartCardFiles.EF_Faults_Data_PackageSize * appIdDriver.NoOfFaultsPerType * SmartCardFiles.EF_Faults_Data_RecordSize;
             fi = SmartCardFiles.EF_Faults_Data;
             fi.Size = Convert.ToUInt16(fileLength);
 
@@ -537,7 +537,7 @@ namespace TorteVo.Client
                 return false;
 
             // Calculate length of EF_Driver_Activity_Data
-            fileLength = 4 + appIdDriver.ActivityStructureLength;
+            fileLength = SmartCardFiles.EF_Driver_Activity_Data_HeaderSize + appIdDriver.ActivityStructureLength;
             fi = SmartCardFiles.EF_Driver_Activity_Data;
             fi.Size = Convert.ToUInt16(fileLength);
 
@@ -546,7 +546,7 @@ namespace TorteVo.Client
                 return false;
 
             // Calculate length of EF_Vehicles_Used
-            fileLength = 2 + appIdDriver.NoOfCardVehicleRecords * 31;
+            fileLength = SmartCardFiles.EF_Vehicles_Used_HeaderSize + appIdDriver.NoOfCardVehicleRecords * SmartCardFiles.EF_Vehicles_Used_RecordSize;
             fi = SmartCardFiles.EF_Vehicles_Used;
             fi.Size = Convert.ToUInt16(fileLength);
 
@@ -555,7 +555,7 @@ namespace TorteVo.Client
                 return false;
 
             // Calculate length of EF_Places
-            fileLength = 1 + appIdDriver.NoOfCardPlaceRecords * 10;
+            fileLength = SmartCardFiles.EF_Places_HeaderSize + appIdDriver.NoOfCardPlaceRecords * SmartCardFiles.EF_Places_RecordSize;
             fi = SmartCardFiles.EF_Places;
             fi.Size = Convert.ToUInt16(fileLength);
 
