@@ -11,14 +11,14 @@ namespace TorteVo
 		/// </summary>
 		static XmlSerializerFactory xmlFactory = new XmlSerializerFactory();
 
-		internal static void Serialize(DDDDescription sCardHeader, string fileName)
+		internal static void Serialize(DDDDescription description, string fileName)
 		{
 			// File.Create truncates an existing file, so saving over a description replaces it
 			// completely.
 			using (FileStream xmlFile = File.Create(fileName))
 			{
 				XmlSerializer xmlSerializer = xmlFactory.CreateSerializer(typeof(DDDDescription));
-				xmlSerializer.Serialize(xmlFile, sCardHeader);
+				xmlSerializer.Serialize(xmlFile, description);
                 xmlFile.Flush();
                 xmlFile.Close();
 			}

@@ -258,7 +258,7 @@ namespace TorteVo
             InitializeComponent();
             this.reader = reader;
             this.model = new CardReaderModel(reader, @"Data", new ASN_1_Converter(Encoding.GetEncoding(28595)));
-            this.model.Changed += Presenter_Changed;
+            this.model.Changed += Model_Changed;
             LoadFromModel();
         }
 
@@ -266,7 +266,7 @@ namespace TorteVo
         /// Controls are updated from model events only through FastBeginInvoke. LoadFromModel is
         /// called directly only from the constructor.
         /// </summary>
-        private void Presenter_Changed()
+        private void Model_Changed()
         {
             this.FastBeginInvoke(() => LoadFromModel());
         }

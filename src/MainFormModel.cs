@@ -118,7 +118,7 @@ namespace TorteVo
 				this.SelectedFile = this.Files[this.SelectedIndex].FileName;
 		}
 
-		internal void OpenFileInEnvi(int index)
+		internal void OpenFileInExplorer(int index)
 		{
 			try
 			{
