@@ -12,7 +12,7 @@ namespace TorteVo
 		public static void FastBeginInvoke(this Form form, Action action)
 		{
 			if (form.InvokeRequired)
-				form.BeginInvoke((Delegate)action);
+				form.BeginInvoke(action);
 			else
 				action.Invoke();
 		}

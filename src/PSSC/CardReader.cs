@@ -40,7 +40,6 @@ namespace TorteVo.PSSC
 				WinSCardDllImport.SCardConnect(
 					this.sCardContext.Context, readerName, (uint)shareMode, (uint)protocol, out this.cardPtr, out this.activeProtocol));
 
-			this.activeProtocol = activeProtocol;
 			this.Name = readerName;
 			this.Connected = true;
 		}

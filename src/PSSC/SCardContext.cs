@@ -35,7 +35,7 @@ namespace TorteVo.PSSC
 				if (disposing)
 				{
 					// A context that was never opened keeps a zero handle, so it is not released.
-					if (this.contextPtr != (IntPtr)0)
+					if (this.contextPtr != IntPtr.Zero)
 					{
 						WinSCardDllImport.Execute(() => WinSCardDllImport.SCardReleaseContext(this.contextPtr));
 					}
@@ -43,7 +43,7 @@ namespace TorteVo.PSSC
 
 				// The handle is cleared and the object marked disposed even when no release call
 				// was made, so a second Dispose does nothing.
-				this.contextPtr = (IntPtr)0;
+				this.contextPtr = IntPtr.Zero;
 				this.disposed = true;
 
 			}
