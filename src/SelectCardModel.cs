@@ -187,7 +187,7 @@ namespace TorteVo
 					progressChanged("Соединение с картой ...");
 					this.reader.Connect(this.selectedReader.Name);
 					progressChanged("Проверка PIN кода ...");
-					this.reader.Virify(this.Pin);
+					this.reader.Verify(this.Pin);
 					// The PIN is not kept once it has been sent to the card, whether verification
 					// succeeds or fails.
 					this.Pin = string.Empty;

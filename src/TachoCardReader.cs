@@ -34,7 +34,7 @@ namespace TorteVo
             Connect(readerName, SCardShareMode.Exclusive, SCardProtocol.T0T1);
         }
 
-        public void Virify(String pin)
+        public void Verify(String pin)
         {
             ApduResponse response = Transmit(ApduRequestFactory.Verify(pin), 0x100);
 
@@ -65,7 +65,7 @@ namespace TorteVo
         }
 
         /// <summary>
-        /// Same status handling as Virify, applied to the unblock command. Here 63Cx counts the
+        /// Same status handling as Verify, applied to the unblock command. Here 63Cx counts the
         /// remaining PUK tries.
         /// </summary>
         internal void Unblock(String pun, String pin)

@@ -52,17 +52,17 @@ namespace TorteVo.Tests
             this.Reader.Connect("Reader 0");
             for (int i = 0; i < 3; i++)
             {
-                Assert.Throws<TachoCardReaderException>(() => this.Reader.Virify("0000"));
+                Assert.Throws<TachoCardReaderException>(() => this.Reader.Verify("0000"));
             }
 
-            var blocked = Assert.Throws<TachoCardReaderException>(() => this.Reader.Virify("1234"));
+            var blocked = Assert.Throws<TachoCardReaderException>(() => this.Reader.Verify("1234"));
             Assert.Contains("заблокированы", blocked.Message);
             this.Reader.Disconnect();
 
             Assert.True(this.Unblock("12345678", "5555", new List<string>()));
 
             this.Reader.Connect("Reader 0");
-            this.Reader.Virify("5555");
+            this.Reader.Verify("5555");
         }
 
         [Fact]
