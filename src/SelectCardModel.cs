@@ -223,9 +223,8 @@ namespace TorteVo
 
 		private void StopReadersWatching()
 		{
-			// The appearance watcher goes first, as in Close: a list rebuild restarts the status
-			// watcher only while its flag is set, and has replaced readerStatusesWatchTask once
-			// it ends.
+			// The appearance watcher goes first: a list rebuild restarts the status watcher only
+			// while its flag is set, and has replaced readerStatusesWatchTask once it ends.
 			this.runReaderAppearanceWatching = false;
 			this.runReaderStatusesWatching = false;
 			// SCardCancel makes the blocking SCardGetStatusChange calls return false so the loops
@@ -406,12 +405,7 @@ namespace TorteVo
 
 		internal void Close()
 		{
-			// Close order matches StopReadersWatching: flags, then cancel, then wait.
-			this.runReaderAppearanceWatching = false;
-			this.runReaderStatusesWatching = false;
-			this.context.SCardCancel();
-			this.readerAppearanceWatchTask.Wait();
-			this.readerStatusesWatchTask.Wait();
+			this.StopReadersWatching();
 		}
 
 		private class Reader

@@ -198,9 +198,8 @@ namespace TorteVo.Client
 
 		private void StopReadersWatching()
 		{
-			// The appearance watcher goes first, as in Close: a list rebuild restarts the status
-			// watcher only while its flag is set, and has replaced readerStatusesWatchTask once
-			// it ends.
+			// The appearance watcher goes first: a list rebuild restarts the status watcher only
+			// while its flag is set, and has replaced readerStatusesWatchTask once it ends.
 			runReaderAppearanceWatching = false;
 			runReaderStatusesWatching = false;
 
@@ -355,13 +354,7 @@ namespace TorteVo.Client
 
 		internal void Close()
 		{
-			runReaderAppearanceWatching = false;
-			runReaderStatusesWatching = false;
-
-			context.SCardCancel();
-
-			readerAppearanceWatchTask.Wait();
-			readerStatusesWatchTask.Wait();
+			StopReadersWatching();
 		}
 
 		private class Reader
